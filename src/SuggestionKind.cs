@@ -1,0 +1,8 @@
+namespace LiteBrowser;
+
+public enum SuggestionKind
+{
+    Visited,
+    Bookmark,
+    Search
+}
