@@ -164,8 +164,8 @@ public static class Updater
             using var resp = await http.GetAsync(location, HttpCompletionOption.ResponseHeadersRead);
             resp.EnsureSuccessStatusCode();
             var total = resp.Content.Headers.ContentLength ?? -1;
-            await using var src = await resp.Content.ReadAsStreamAsync();
-            await using var dst = File.Create(dest);
+            using var src = await resp.Content.ReadAsStreamAsync();
+            using var dst = File.Create(dest);
             var buf = new byte[81920];
             long done = 0;
             int n;
@@ -185,8 +185,8 @@ public static class Updater
             {
                 throw new FileNotFoundException("Update package not found: " + location);
             }
-            await using var src = File.OpenRead(location);
-            await using var dst = File.Create(dest);
+            using var src = File.OpenRead(location);
+            using var dst = File.Create(dest);
             await src.CopyToAsync(dst);
             progress?.Report(100);
         }
@@ -222,7 +222,7 @@ public static class Updater
             VerifyHash(zip, info.Sha256);
 
             var filesDir = Path.Combine(staging, "files");
-            ZipFile.ExtractToDirectory(zip, filesDir, true);
+            ZipFile.ExtractToDirectory(zip, filesDir);
 
             var exeName = Path.GetFileName(Environment.ProcessPath ?? "WhiteTide.exe");
             if (!File.Exists(Path.Combine(filesDir, exeName)))
