@@ -23,22 +23,23 @@ public sealed class MainForm : Form, ITabHost
         BlockYouTube = new("Block YouTube ads") { CheckOnClick = true },
         SavePasswords = new("Save passwords") { CheckOnClick = true, Checked = BrowserTab.SavePasswords },
         SleepOtherTabs = new("Sleep other tabs");
-    private readonly FlowLayoutPanel _strip = new() { Dock = DockStyle.Top, AutoSize = true, Padding = new Padding(2) };
+        private readonly FlowLayoutPanel _strip = new() { Dock = DockStyle.Top, AutoSize = true, Padding = new Padding(2) };
     private readonly Button _plus = new() { Text = "+", Width = 28, Height = 28 };
     private readonly Panel _content = new() { Dock = DockStyle.Fill, BackColor = Theme.Field };
     private readonly StatusStrip _statusStrip = new();
     internal readonly ToolStripStatusLabel Status = new() { Spring = true, TextAlign = ContentAlignment.MiddleLeft };
     private FormWindowState _windowState;
+    private string _updateFeed = Updater.DefaultFeed;
 
     public CoreWebView2Environment Environment { get; private set; } = null!;
 
-    public MainForm()
+    public MainForm(bool updated)
     {
         Text = "White Tide";
         Size = new Size(1100, 750);
         var settings = new ToolStripDropDownButton("Settings") { Alignment = ToolStripItemAlignment.Right };
         settings.DropDownItems.AddRange([BlockAds, BlockImages, BlockMedia, BlockYouTube, SavePasswords,
-            new ToolStripSeparator(), SleepOtherTabs,
+            new ToolStripSeparator(), new ToolStripMenuItem("Updates...", null, (_, _) => ShowUpdates()), SleepOtherTabs,
             new ToolStripMenuItem("Developer tools", null, (_, _) => Current?.OpenDevTools())]);
         _toolbar.Items.AddRange([_back, _forward, _reload, _home, _newTab, Address, settings]);
         _statusStrip.Items.Add(Status);
@@ -70,6 +71,7 @@ public sealed class MainForm : Form, ITabHost
             foreach (var tab in Tabs)
                 if (tab != Current && !tab.ShouldStayAwake) tab.Suspend();
         };
+        if (updated) Status.Text = "White Tide was updated to version " + Updater.CurrentVersion + ".";
     }
 
     protected override async void OnLoad(EventArgs e)
@@ -227,6 +229,54 @@ public sealed class MainForm : Form, ITabHost
     public void TabCloseRequested(BrowserTab tab) => CloseTab(tab);
 
     public bool TabShortcut(BrowserTab tab, Keys keyData) => Shortcut(keyData);
+
+    /// <summary>Settings > Updates: the update feed, prefilled with the build's own, and Check for
+    /// updates.</summary>
+    private void ShowUpdates()
+    {
+        var feed = new TextBox { Dock = DockStyle.Top, Text = _updateFeed };
+        var check = new Button { Text = "Check for updates", Dock = DockStyle.Bottom, Height = 30 };
+        using var dialog = new Form
+        {
+            Text = "Updates", Size = new Size(520, 140), StartPosition = FormStartPosition.CenterParent,
+            FormBorderStyle = FormBorderStyle.FixedDialog, MinimizeBox = false, MaximizeBox = false,
+            Controls = { check, feed, new Label { Text = "Update feed (web address, update.json file or folder):", Dock = DockStyle.Top } },
+        };
+        check.Click += async (_, _) =>
+        {
+            _updateFeed = feed.Text;
+            dialog.Close();
+            await CheckForUpdatesAsync();
+        };
+        dialog.ShowDialog(this);
+    }
+
+    /// <summary>Every failure is shown as its message, and nothing is installed then.</summary>
+    private async Task CheckForUpdatesAsync()
+    {
+        try
+        {
+            var info = await Updater.CheckAsync(_updateFeed);
+            if (info is null)
+            {
+                MessageBox.Show(this, $"White Tide {Updater.CurrentVersion} is up to date.", "Updates");
+                return;
+            }
+            if (MessageBox.Show(this, $"White Tide {info.Version} is available.\n\n{info.Notes}\n\nInstall it now?",
+                    "Updates", MessageBoxButtons.YesNo) != DialogResult.Yes)
+                return;
+            var progress = new Progress<int>(p => Status.Text = $"Downloading update... {p}%");
+            if (Updater.CanSelfUpdate() && info.PackageLocation.Length > 0)
+                Updater.ApplyAndRestart(await Updater.StageAsync(info, progress));
+            else
+                await Updater.RunInstallerAsync(info, progress);
+            Close();
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show(this, ex.Message, "Updates", MessageBoxButtons.OK, MessageBoxIcon.Error);
+        }
+    }
 
     /// <summary>The address box takes the toolbar's spare width.</summary>
     private sealed class AddressBox : ToolStripTextBox

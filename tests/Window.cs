@@ -33,7 +33,7 @@ internal static class Window
         var result = new TaskCompletionSource<bool>();
         Ui.Value.BeginInvoke(new Action(async () =>
         {
-            var form = new MainForm();
+            var form = new MainForm(false);
             try
             {
                 form.Show();

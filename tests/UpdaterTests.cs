@@ -1,0 +1,50 @@
+using System.IO;
+using System.IO.Compression;
+using LiteBrowser;
+
+namespace WhiteTide.Tests;
+
+/// <summary>Updater as Settings > Updates calls it, on feeds written in a temp folder.</summary>
+public class UpdaterTests
+{
+    private readonly string _dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "wt-" + Guid.NewGuid().ToString("N"))).FullName;
+
+    private string Feed(string manifest)
+    {
+        File.WriteAllText(Path.Combine(_dir, "update.json"), manifest);
+        return _dir;
+    }
+
+    [Fact]
+    public async Task FolderFeedWithANewerVersionGivesItsPackageBesideTheManifest()
+    {
+        var info = await Updater.CheckAsync(Feed("{\"version\":\"1.1.0\",\"package\":\"wt.zip\",\"notes\":\"Faster\"}"));
+        Assert.Equal(new UpdateInfo("1.1.0", Path.Combine(_dir, "wt.zip"), null, "Faster", null), info);
+    }
+
+    [Fact]
+    public async Task TheSameVersionGivesNoUpdate() =>
+        Assert.Null(await Updater.CheckAsync(Feed("{\"version\":\"" + Updater.CurrentVersion + "\",\"package\":\"wt.zip\"}")));
+
+    [Fact]
+    public async Task AManifestWithoutPackageOrInstallerAMissingFileAndAnEmptyFeedThrow()
+    {
+        await Assert.ThrowsAsync<InvalidDataException>(() => Updater.CheckAsync(Feed("{\"version\":\"9.0\"}")));
+        await Assert.ThrowsAsync<FileNotFoundException>(() => Updater.CheckAsync(Path.Combine(_dir, "none.json")));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => Updater.CheckAsync(" "));
+    }
+
+    [Fact]
+    public async Task StagingRefusesAWrongChecksumAndAPackageWithoutTheProgram()
+    {
+        var zip = Path.Combine(_dir, "wt.zip");
+        using (var archive = ZipFile.Open(zip, ZipArchiveMode.Create))
+            archive.CreateEntry("readme.txt");
+        var info = new UpdateInfo("1.1.0", zip, new string('0', 64), "", null);
+        var bad = await Assert.ThrowsAsync<InvalidDataException>(() => Updater.StageAsync(info, null));
+        Assert.Contains("checksum", bad.Message);
+        Assert.False(Directory.Exists(Path.Combine(AppContext.BaseDirectory, ".update", "files")));
+        var noExe = await Assert.ThrowsAsync<InvalidDataException>(() => Updater.StageAsync(info with { Sha256 = null }, null));
+        Assert.Contains("does not contain", noExe.Message);
+    }
+}
