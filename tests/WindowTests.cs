@@ -104,6 +104,17 @@ public class WindowTests
     });
 
     [Fact]
+    public void PageFullScreenHidesTheBarsAndBordersUntilItLeaves() => Window.Run(form =>
+    {
+        var core = form.Current!.WebView!.CoreWebView2;
+        core.PageFullScreen(true);
+        Assert.Equal((FormBorderStyle.None, false), (form.FormBorderStyle, form.Address.Visible));
+        core.PageFullScreen(false);
+        Assert.Equal((FormBorderStyle.Sizable, true), (form.FormBorderStyle, form.Address.Visible));
+        return Task.CompletedTask;
+    });
+
+    [Fact]
     public void SavePasswordsOffReachesAnOpenTab() => Window.Run(form =>
     {
         var settings = form.Current!.WebView!.CoreWebView2.Settings;
