@@ -23,7 +23,7 @@ public sealed class MainForm : Form, ITabHost
         BlockYouTube = new("Block YouTube ads") { CheckOnClick = true },
         SavePasswords = new("Save passwords") { CheckOnClick = true, Checked = BrowserTab.SavePasswords },
         SleepOtherTabs = new("Sleep other tabs");
-        private readonly FlowLayoutPanel _strip = new() { Dock = DockStyle.Top, AutoSize = true, Padding = new Padding(2) };
+    private readonly FlowLayoutPanel _strip = new() { Dock = DockStyle.Top, AutoSize = true, Padding = new Padding(2) };
     private readonly Button _plus = new() { Text = "+", Width = 28, Height = 28 };
     private readonly Panel _content = new() { Dock = DockStyle.Fill, BackColor = Theme.Field };
     private readonly StatusStrip _statusStrip = new();
