@@ -9,7 +9,8 @@ namespace LiteBrowser;
 
 /// <summary>
 /// Self-updating from a JSON manifest (update.json). The feed can be a web address, a local
-/// file or a local folder. The manifest names a version, a package (ZIP) and/or an installer.
+/// file or a local folder; web addresses must use https. The manifest names a version, a package
+/// (ZIP) and/or an installer, each with its SHA-256 checksum ("sha256", "installerSha256").
 /// </summary>
 public static class Updater
 {
@@ -79,8 +80,12 @@ public static class Updater
         return Path.Combine(Path.GetDirectoryName(manifestLocation) ?? "", relative);
     }
 
-    static HttpClient NewHttp()
+    static HttpClient NewHttp(string location)
     {
+        if (!location.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
+        {
+            throw new InvalidOperationException("Updates are only downloaded over https: " + location);
+        }
         var c = new HttpClient { Timeout = TimeSpan.FromMinutes(5) };
         c.DefaultRequestHeaders.UserAgent.ParseAdd("WhiteTide/" + CurrentVersion);
         return c;
@@ -101,7 +106,7 @@ public static class Updater
         string raw;
         if (IsWeb(manifestLoc))
         {
-            using var http = NewHttp();
+            using var http = NewHttp(manifestLoc);
             http.Timeout = TimeSpan.FromSeconds(15);
             raw = await http.GetStringAsync(manifestLoc);
         }
@@ -133,7 +138,8 @@ public static class Updater
             PackageLocation: string.IsNullOrEmpty(pkg) ? "" : Resolve(manifestLoc, pkg),
             Sha256: string.IsNullOrEmpty(Text(root, "sha256")) ? null : Text(root, "sha256"),
             Notes: Text(root, "notes"),
-            InstallerLocation: string.IsNullOrEmpty(installer) ? null : Resolve(manifestLoc, installer));
+            InstallerLocation: string.IsNullOrEmpty(installer) ? null : Resolve(manifestLoc, installer),
+            InstallerSha256: string.IsNullOrEmpty(Text(root, "installerSha256")) ? null : Text(root, "installerSha256"));
     }
 
     /// <summary>
@@ -160,7 +166,7 @@ public static class Updater
     {
         if (IsWeb(location))
         {
-            using var http = NewHttp();
+            using var http = NewHttp(location);
             using var resp = await http.GetAsync(location, HttpCompletionOption.ResponseHeadersRead);
             resp.EnsureSuccessStatusCode();
             var total = resp.Content.Headers.ContentLength ?? -1;
@@ -196,7 +202,7 @@ public static class Updater
     {
         if (string.IsNullOrWhiteSpace(expected))
         {
-            return; // no checksum published - accept
+            throw new InvalidDataException("The update has no checksum in update.json. It was not installed.");
         }
         using var fs = File.OpenRead(file);
         var actual = Convert.ToHexString(SHA256.HashData(fs));
@@ -309,7 +315,7 @@ public static class Updater
 
     /// <summary>
     /// Fallback when the install folder isn't writable: download the installer to a temp
-    /// file and run it with /SILENT /CLOSEAPPLICATIONS.
+    /// file, check its checksum and run it with /SILENT /CLOSEAPPLICATIONS.
     /// </summary>
     public static async Task RunInstallerAsync(UpdateInfo info, IProgress<int>? progress)
     {
@@ -321,6 +327,7 @@ public static class Updater
         }
         var exe = Path.Combine(Path.GetTempPath(), "WhiteTide-Setup-" + info.Version + ".exe");
         await CopyToFileAsync(info.InstallerLocation, exe, progress);
+        VerifyHash(exe, info.InstallerSha256);
         Process.Start(new ProcessStartInfo
         {
             FileName = exe,

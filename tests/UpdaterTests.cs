@@ -1,5 +1,6 @@
 using System.IO;
 using System.IO.Compression;
+using System.Security.Cryptography;
 using LiteBrowser;
 
 namespace WhiteTide.Tests;
@@ -27,15 +28,16 @@ public class UpdaterTests
         Assert.Null(await Updater.CheckAsync(Feed("{\"version\":\"" + Updater.CurrentVersion + "\",\"package\":\"wt.zip\"}")));
 
     [Fact]
-    public async Task AManifestWithoutPackageOrInstallerAMissingFileAndAnEmptyFeedThrow()
+    public async Task AManifestWithoutPackageOrInstallerAMissingFileAnEmptyFeedAndPlainHttpThrow()
     {
         await Assert.ThrowsAsync<InvalidDataException>(() => Updater.CheckAsync(Feed("{\"version\":\"9.0\"}")));
         await Assert.ThrowsAsync<FileNotFoundException>(() => Updater.CheckAsync(Path.Combine(_dir, "none.json")));
         await Assert.ThrowsAsync<InvalidOperationException>(() => Updater.CheckAsync(" "));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => Updater.CheckAsync("http://localhost:9/update.json"));
     }
 
     [Fact]
-    public async Task StagingRefusesAWrongChecksumAndAPackageWithoutTheProgram()
+    public async Task StagingAndTheInstallerRefuseAWrongOrMissingChecksumAndAPackageWithoutTheProgram()
     {
         var zip = Path.Combine(_dir, "wt.zip");
         using (var archive = ZipFile.Open(zip, ZipArchiveMode.Create))
@@ -44,7 +46,12 @@ public class UpdaterTests
         var bad = await Assert.ThrowsAsync<InvalidDataException>(() => Updater.StageAsync(info, null));
         Assert.Contains("checksum", bad.Message);
         Assert.False(Directory.Exists(Path.Combine(AppContext.BaseDirectory, ".update", "files")));
-        var noExe = await Assert.ThrowsAsync<InvalidDataException>(() => Updater.StageAsync(info with { Sha256 = null }, null));
+        var none = await Assert.ThrowsAsync<InvalidDataException>(() => Updater.StageAsync(info with { Sha256 = null }, null));
+        Assert.Contains("no checksum", none.Message);
+        var setup = await Assert.ThrowsAsync<InvalidDataException>(() => Updater.RunInstallerAsync(info with { InstallerLocation = zip }, null));
+        Assert.Contains("no checksum", setup.Message);
+        var sha256 = BitConverter.ToString(SHA256.Create().ComputeHash(File.ReadAllBytes(zip))).Replace("-", "");
+        var noExe = await Assert.ThrowsAsync<InvalidDataException>(() => Updater.StageAsync(info with { Sha256 = sha256 }, null));
         Assert.Contains("does not contain", noExe.Message);
     }
 }
