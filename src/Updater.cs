@@ -278,8 +278,8 @@ public static class Updater
                     }
                     File.Move(dest, backup);
                 }
-                File.Move(src, dest);
                 rollback.Add((dest, backup));
+                File.Move(src, dest);
             }
         }
         catch

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Security.Cryptography;
@@ -53,5 +54,30 @@ public class UpdaterTests
         var sha256 = BitConverter.ToString(SHA256.Create().ComputeHash(File.ReadAllBytes(zip))).Replace("-", "");
         var noExe = await Assert.ThrowsAsync<InvalidDataException>(() => Updater.StageAsync(info with { Sha256 = sha256 }, null));
         Assert.Contains("does not contain", noExe.Message);
+    }
+
+    [Fact]
+    public void AFileThatCannotBeMovedInPutsTheOriginalBack()
+    {
+        var dest = Path.Combine(AppContext.BaseDirectory, "wt-" + Guid.NewGuid().ToString("N") + ".txt");
+        File.WriteAllText(dest, "old");
+        var staged = Directory.CreateDirectory(Path.Combine(_dir, "files")).FullName;
+        var src = Path.Combine(staged, Path.GetFileName(dest));
+        File.WriteAllText(src, "new");
+        try
+        {
+            var chattr = Process.Start("chattr", "+i " + src)!; // an immutable file can't be moved, even by root
+            chattr.WaitForExit();
+            Assert.Equal(0, chattr.ExitCode);
+            Assert.Throws<UnauthorizedAccessException>(() => Updater.ApplyAndRestart(staged));
+            Assert.Equal("old", File.ReadAllText(dest));
+            Assert.False(File.Exists(dest + ".old"));
+        }
+        finally
+        {
+            Process.Start("chattr", "-i " + src)!.WaitForExit();
+            File.Delete(dest);
+            File.Delete(dest + ".old");
+        }
     }
 }
