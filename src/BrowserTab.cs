@@ -362,22 +362,26 @@ public sealed class BrowserTab : IDisposable
         if (_blockImages) want.Add(("*", CoreWebView2WebResourceContext.Image));
         if (_blockMedia) want.Add(("*", CoreWebView2WebResourceContext.Media));
 
-        try
+        // Filters are diffed against what the core already has, so toggling one switch adds or
+        // removes only its own patterns instead of re-registering hundreds.
+        foreach (var stale in _filters.Except(want).ToList())
         {
-            // Filters are diffed against what the core already has, so toggling one switch adds or
-            // removes only its own patterns instead of re-registering hundreds.
-            foreach (var stale in _filters.Except(want).ToList())
+            try
             {
                 core.RemoveWebResourceRequestedFilter(stale.Item1, stale.Item2);
                 _filters.Remove(stale);
             }
-            foreach (var fresh in want.Except(_filters).ToList())
+            catch { /* a corrupt pattern must not take the whole filter set down with it */ }
+        }
+        foreach (var fresh in want.Except(_filters).ToList())
+        {
+            try
             {
                 core.AddWebResourceRequestedFilter(fresh.Item1, fresh.Item2);
                 _filters.Add(fresh);
             }
+            catch { /* a corrupt pattern must not take the whole filter set down with it */ }
         }
-        catch { /* a corrupt pattern must not take the whole filter set down with it */ }
     }
 
     /// <summary>

@@ -119,7 +119,8 @@ public static class Updater
             raw = await File.ReadAllTextAsync(manifestLoc);
         }
 
-        var root = JsonDocument.Parse(raw).RootElement;
+        using var doc = JsonDocument.Parse(raw);
+        var root = doc.RootElement;
         var version = Text(root, "version");
         if (!IsNewer(version, CurrentVersion))
         {
