@@ -275,6 +275,7 @@ public sealed class MainForm : Form, ITabHost
         catch (Exception ex)
         {
             MessageBox.Show(this, ex.Message, "Updates", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            Status.Text = ""; // after the box: a queued progress report lands while it is open
         }
     }
 

@@ -7,9 +7,11 @@ using LiteBrowser;
 namespace WhiteTide.Tests;
 
 /// <summary>Updater as Settings > Updates calls it, on feeds written in a temp folder.</summary>
-public class UpdaterTests
+public class UpdaterTests : IDisposable
 {
     private readonly string _dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "wt-" + Guid.NewGuid().ToString("N"))).FullName;
+
+    public void Dispose() => Directory.Delete(_dir, true);
 
     private string Feed(string manifest)
     {
